@@ -32,11 +32,11 @@ namespace SolneDex
             internal bool IsAlive => _root != null && _group != null;
 
             internal CanvasFadeGate(GameObject root, bool startHidden,
-                bool touchOnlyRaycasts = false, bool preserveInteractable = false)
+                bool blocksRaycasts = false, bool canInteract = false)
             {
                 _root = root;
-                _touchOnlyRaycasts = touchOnlyRaycasts;
-                _preserveInteractable = preserveInteractable;
+                _touchOnlyRaycasts = blocksRaycasts;
+                _preserveInteractable = canInteract;
                 // With no root the gate stays inert, and IsAlive is false.
                 if (_root == null) return;
                 _group = _root.GetComponent<CanvasGroup>();

@@ -393,13 +393,13 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
 
         if (_mluiWeightGate == null || !_mluiWeightGate.IsAlive)
         {
-            GameObject weight = TryGetGameObject(TryGetPluginStaticMember("examplemodder.MyLittleUI", "MyLittleUI.InventoryPanel", "weight"));
+            GameObject weight = TryGetGameObject(TryGetPluginStaticMember("shudnal.MyLittleUI", "MyLittleUI.InventoryPanel", "weight"));
             if (weight != null)
                 _mluiWeightGate = new HudVisibilityReworkSystem.CanvasFadeGate(weight, SolneDexPlugin.DynamicMluiWeight.Value, canInteract: false, blocksRaycasts: false);
         }
         if (_mluiSlotsGate == null || !_mluiSlotsGate.IsAlive)
         {
-            GameObject slots = TryGetGameObject(TryGetPluginStaticMember("examplemodder.MyLittleUI", "MyLittleUI.InventoryPanel", "slots"));
+            GameObject slots = TryGetGameObject(TryGetPluginStaticMember("shudnal.MyLittleUI", "MyLittleUI.InventoryPanel", "slots"));
             if (slots != null)
                 _mluiSlotsGate = new HudVisibilityReworkSystem.CanvasFadeGate(slots, SolneDexPlugin.DynamicMluiSlots.Value, canInteract: false, blocksRaycasts: false);
         }
@@ -817,7 +817,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
                 // 1 s show delay. A max of 0.001 or less keeps them hidden even with the activator
                 // held.
                 bool wanted = max > 0.001f && ((SolneDexPlugin.StaminaActivator.Value && activator) || value < max - 0.001f);
-                _staminaGate.Update(wanted, dt, showDelaySeconds: 1f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
+                _staminaGate.Update(wanted, dt, hideDelay: 1f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
             }
             else
             {
@@ -832,7 +832,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
                 float value = player.GetEitr();
                 float max = Mathf.Max(0f, player.GetMaxEitr());
                 bool wanted = max > 0.001f && ((SolneDexPlugin.EitrActivator.Value && activator) || value < max - 0.001f);
-                _eitrGate.Update(wanted, dt, showDelaySeconds: 1f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
+                _eitrGate.Update(wanted, dt, hideDelay: 1f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
             }
             else
             {
@@ -848,7 +848,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
                 float max = Mathf.Max(0f, player.GetMaxAdrenaline());
                 // Adrenaline shows with no delay whenever it is above zero, instead of below max.
                 bool wanted = max > 0.001f && ((SolneDexPlugin.AdrenalineActivator.Value && activator) || value > 0.001f);
-                _adrenalineGate.Update(wanted, dt, showDelaySeconds: 0f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
+                _adrenalineGate.Update(wanted, dt, hideDelay: 0f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
             }
             else
             {

@@ -21,7 +21,7 @@ namespace SolneDex
     {
         /// <summary>
         /// Serves as the BepInEx plugin id, the config file name and the Harmony id used by
-        /// UnpatchSelf. Changing it orphans existing settings.
+        /// UnpatchAll. Changing it orphans existing settings.
         /// </summary>
         public const string PluginGuid = "nordel.valheim.smoothui";
         public const string PluginName = "Nordel's Smooth UI";
@@ -97,7 +97,7 @@ namespace SolneDex
             // plugin applies its own patches, so only the legacy patches are removed.
             if (Chainloader.PluginInfos.ContainsKey("brenvik.valheim.dynamicreticle"))
             {
-                Harmony.UnpatchID("brenvik.valheim.dynamicreticle");
+                new Harmony(PluginGuid).UnpatchAll("brenvik.valheim.dynamicreticle");
                 Logger.LogInfo("Legacy Nordel's Dynamic Reticles detected; its patches were disabled because the feature is now built into Smooth UI.");
             }
             // Both handlers fire on every toggle of the master switch, in either direction.
@@ -144,7 +144,7 @@ namespace SolneDex
             MapStatusVisibilitySystem.Shutdown();
             SmoothScrollSystem.Shutdown();
             // Null when Awake did not get as far as creating the Harmony instance.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
 
         void BindConfig()
@@ -396,5 +396,26 @@ namespace SolneDex
             float bounce = Mathf.Sin(t * Mathf.PI) * 0.055f;
             return Mathf.Lerp(startScale, 1f, settle) + bounce;
         }
+    }
+
+    internal enum ActivatorBehaviorMode
+    {
+        Hold,
+        Toggle
+    }
+
+    /// <summary>
+    /// Legacy held-item crosshair modes, read once to seed the per-category crosshair toggles.
+    /// </summary>
+    internal enum HeldCrosshairMode
+    {
+        None,
+        HammerRanged,
+        Everything
+    }
+
+    internal enum MapRevealScope
+    {
+        FullHud
     }
 }

@@ -300,7 +300,7 @@ namespace SolneDex
     {
         internal static bool Busy => Active.Count > 0 || Deferred.Count > 0;
 
-        internal static void Enter(Transform t, float delay, float duration, Vector3 from, float startScale, bool fade)
+        internal static void Enter(Transform t, float delay, float duration, Vector3 from = default, float startScale = 1f, bool fade = true)
         {
             Entry e = Get(t, fade);
             if (e == null)
