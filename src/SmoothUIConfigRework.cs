@@ -354,8 +354,8 @@ namespace SolneDex
             }
 
             _migrationMarker.Value = true;
-            config.Save();
             RestoreCategoryOrder(config);
+            config.Save();
         }
 
         private static void MigrateFadeDefault(ConfigEntry<float> entry)

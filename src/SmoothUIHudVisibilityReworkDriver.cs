@@ -813,8 +813,8 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
             {
                 float value = player.GetStamina();
                 float max = Mathf.Max(0f, player.GetMaxStamina());
-                // Stamina and eitr show when at least 0.001 below max or on the activator, after a
-                // 1 s show delay. A max of 0.001 or less keeps them hidden even with the activator
+                // Stamina and eitr show when at least 0.001 below max or on the activator, and stay
+                // 1 s after. A max of 0.001 or less keeps them hidden even with the activator
                 // held.
                 bool wanted = max > 0.001f && ((SolneDexPlugin.StaminaActivator.Value && activator) || value < max - 0.001f);
                 _staminaGate.Update(wanted, dt, hideDelay: 1f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);

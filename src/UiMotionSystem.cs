@@ -152,7 +152,7 @@ internal static class PanelMotionSystem
         var area = scroll.viewport != null ? scroll.viewport
             : scroll.transform as RectTransform;
         // Descend through single-child wrappers to reach the rows.
-        var set = scroll.content;
+        Transform set = scroll.content;
         // Stops after two levels, or at a level with other than one child.
         for (var depth = 0; depth < 2 && set.childCount == 1; depth++)
             set = set.GetChild(0);
