@@ -469,9 +469,10 @@ namespace SolneDex
         {
             if (Driver != null)
             {
-                // Positions and alpha are restored before the reference is dropped. After that,
-                // nothing can reach the gates.
+                // Positions and alpha are restored and the driver removed before the reference is
+                // dropped. After that, nothing can reach the gates.
                 Driver.RestoreEverything();
+                UnityEngine.Object.Destroy(Driver);
             }
             Driver = null;
         }

@@ -48,9 +48,10 @@ namespace SolneDex
 
         internal static void Shutdown()
         {
-            // The HUD is restored before the reference is dropped; afterwards nothing can undo the
-            // fades.
+            // The HUD is restored and the driver removed before the reference is dropped;
+            // afterwards nothing can undo the fades.
             _driver?.RestoreEverything();
+            if (_driver != null) UnityEngine.Object.Destroy(_driver);
             _driver = null;
             EquipmentEffectHashes.Clear();
             ClearForsakenUnavailableSprites();
