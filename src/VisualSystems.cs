@@ -445,9 +445,8 @@ namespace SolneDex
         }
 
         /// <summary>
-        /// Undoes an entry's applied pose in the same way as the tooltip. A position the game moved
-        /// keeps its new base as current minus offset. A rescaled transform gets its base by
-        /// dividing out the applied factor, which is skipped near zero to avoid blowing up.
+        /// Undoes an entry's applied pose in the same way as the tooltip: a position, scale or alpha
+        /// the game changed since the last frame becomes the new base.
         /// </summary>
         private static void Restore(Entry e)
         {
@@ -456,13 +455,13 @@ namespace SolneDex
             if (e.PositionApplied)
             {
                 if ((t.localPosition - (e.BasePosition + e.AppliedOffset)).sqrMagnitude < 0.0009f) t.localPosition = e.BasePosition;
-                else e.BasePosition = t.localPosition - e.AppliedOffset;
+                else e.BasePosition = t.localPosition;
                 e.PositionApplied = false;
             }
             if (e.ScaleApplied)
             {
                 if ((t.localScale - e.BaseScale * e.AppliedScale).sqrMagnitude < 0.0009f) t.localScale = e.BaseScale;
-                else if (e.AppliedScale > 0.001f) e.BaseScale = t.localScale / e.AppliedScale;
+                else e.BaseScale = t.localScale;
                 e.ScaleApplied = false;
             }
             if (e.AlphaApplied && e.Group != null)
