@@ -50,6 +50,7 @@ namespace SolneDex
         private static void Prefix(InventoryGrid __instance, Inventory inventory)
         {
             ItemAnimationSystem.BindGrid(__instance, inventory);
+            ItemAnimationSystem.RestoreGrid(__instance);
             ItemAnimationSystem.CaptureGrid(__instance);
         }
     }
