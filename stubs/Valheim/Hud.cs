@@ -347,6 +347,8 @@ public class Hud : MonoBehaviour
 
     private void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
+        // No crosshair while attached somewhere that has its own camera point.
+        m_crosshair.gameObject.SetActive(!player.IsAttached() || player.GetAttachCameraPoint() == null);
         GameObject hover = player.GetHoverObject();
         Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
         m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : "";

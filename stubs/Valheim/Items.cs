@@ -69,6 +69,8 @@ public class Attack
         m_time = 0f;
         m_fired = 0;
         m_done = false;
+        // A reloading weapon spends its load as the attack starts.
+        if (m_requiresReload) character.m_weaponLoaded = false;
         return true;
     }
 
@@ -85,7 +87,6 @@ public class Attack
     public void OnAttackTrigger()
     {
         m_fired++;
-        if (m_requiresReload && m_character != null) m_character.m_weaponLoaded = false;
     }
 
     public void Stop()
