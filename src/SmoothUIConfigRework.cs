@@ -407,7 +407,7 @@ namespace SolneDex
             T value = old.Value;
             T defaultValue = (T)old.DefaultValue;
             string oldName = null;
-            if (section == "Keybinds" && name == "activator key") oldName = "Affected by Activator key";
+            if (section == "Keybinds" && name == "activator key") oldName = "Activator key";
             else if (section == "Keybinds" && name == "activator controller button") oldName = "Activator controller button";
             else if (name == "Affected by activator key") oldName = "Affected by Activator key";
             else if (name == "Affected by activator key (MLUI slots and weight)") oldName = "Affected by Activator key (MLUI slots and weight)";
