@@ -528,7 +528,8 @@ public class InventoryGui : MonoBehaviour
             Transform slot = m_recipeRequirementList[i].transform;
             Piece.Requirement req = recipe != null && i < recipe.m_resources.Length ? recipe.m_resources[i] : null;
             int amount = req != null && req.m_resItem != null ? req.GetAmount(quality) : 0;
-            foreach (Transform part in slot) part.gameObject.SetActive(amount > 0);
+            // Only the slot's own parts: anything another mod put in the slot is left as it is.
+            foreach (string part in new[] { "res_icon", "res_name", "res_amount" }) slot.Find(part).gameObject.SetActive(amount > 0);
             if (amount <= 0) continue;
             ItemDrop.ItemData res = req.m_resItem.m_itemData;
             slot.Find("res_icon").GetComponent<Image>().sprite = res.GetIcon();
