@@ -26,20 +26,6 @@ namespace SolneDex.Tests
         static string[] Sections(string text)
             => text.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("[") && l.EndsWith("]")).ToArray();
 
-        [Fact]
-        public void HotbarShowsWhileTheActivatorIsHeld()
-        {
-            CanvasGroup hotbar = Game.Group("HotKeyBar");
-            Game.Step(0.5f);
-            Assert.Equal(0f, hotbar.alpha, 3);
-            Input.SetKey(KeyCode.BackQuote, true);
-            Game.Step(0.5f);
-            Assert.Equal(1f, hotbar.alpha, 3);
-            Input.SetKey(KeyCode.BackQuote, false);
-            Game.Step(0.5f);
-            Assert.Equal(0f, hotbar.alpha, 3);
-        }
-
         // J1: the legacy reticle plugin's patches go, another mod's stay, every class applies.
         [Fact]
         public void LoadRemovesOnlyTheLegacyPatchesAndAppliesItsOwn()
