@@ -41,7 +41,7 @@ namespace SolneDex.Tests
             Assert.DoesNotContain(LegacyReticlePlugin.Guid, owners);
             Assert.Contains("other.mod", owners);
             Assert.Contains(SolneDexPlugin.PluginGuid, owners);
-            Assert.Contains("Legacy Nordel's Dynamic Reticles detected", Game.LoadLog);
+            Assert.Contains("detected; its patches were disabled", Game.LoadLog);
             Assert.Contains(SolneDexPlugin.PluginName + " " + SolneDexPlugin.PluginVersion + " loaded.", Game.LoadLog);
             Assert.DoesNotContain("Couldn't apply", Game.LoadLog);
 
