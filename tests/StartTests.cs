@@ -51,6 +51,26 @@ namespace SolneDex.Tests
             Assert.Equal(0f, Game.Group("HotKeyBar").alpha, 3);
         }
 
+        static void FailDamageNumbers(System.Type ___containerType)
+        {
+            if (___containerType == typeof(DamageNumbers)) throw new System.InvalidOperationException("refused");
+        }
+
+        // J1: a patch class that fails is logged and the others still apply.
+        [Fact]
+        public void AFailingPatchClassIsLoggedAndTheRestStillApply()
+        {
+            var harmony = new Harmony("tests.failing");
+            harmony.Patch(AccessTools.Method(typeof(PatchClassProcessor), "Patch"),
+                prefix: new HarmonyMethod(typeof(StartTests), nameof(FailDamageNumbers)));
+            try { Game.Load(); }
+            finally { harmony.UnpatchAll("tests.failing"); }
+            Assert.Contains("Couldn't apply DamageNumbers: refused", Game.LoadLog);
+            Assert.False(Owns(AccessTools.Method(typeof(DamageText), nameof(DamageText.AddInworldText))));
+            Assert.True(Owns(AccessTools.Method(typeof(Hud), "UpdateCrosshair")));
+            Game.Load();
+        }
+
         // J2: a file from before the migrations comes out in the new layout, once.
         [Fact]
         public void LegacyConfigIsMigratedOnceAndANewInstallGetsDefaults()
