@@ -26,7 +26,6 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public int clickCount { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -45,7 +44,6 @@ namespace UnityEngine.EventSystems
         GameObject m_Selected;
 
         public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject => m_Selected;
 
         protected virtual void OnEnable() { if (current == null) current = this; }
         protected virtual void OnDisable() { if (current == this) current = null; }
@@ -73,7 +71,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick((PointerEventData)d);
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
         public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll((PointerEventData)d);
 
         // Only components that are active and enabled receive it; returns whether any did.

@@ -447,7 +447,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
 
@@ -468,8 +467,6 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
 
         public static void SetKey(KeyCode key, bool down)
         {
@@ -482,8 +479,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         internal static void EndFrame()
         {
@@ -495,7 +490,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
         public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);

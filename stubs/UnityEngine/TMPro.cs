@@ -7,7 +7,6 @@ namespace TMPro
     {
         string m_text = "";
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public void SetText(string sourceText) => text = sourceText;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

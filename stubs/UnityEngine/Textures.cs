@@ -62,16 +62,6 @@ namespace UnityEngine
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, m_Pixels, m_Pixels.Length);
         }
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return m_Pixels[Mathf.Clamp(y, 0, m_Height - 1) * m_Width + Mathf.Clamp(x, 0, m_Width - 1)];
-        }
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color;
-        }
 
         // Copies the source rectangle of the active render texture to (destX, destY); pixels outside either texture are skipped.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)

@@ -54,7 +54,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
         public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
         public int childCount => m_children.Count;
@@ -94,8 +93,6 @@ namespace UnityEngine
             list.Remove(this);
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -134,7 +131,6 @@ namespace UnityEngine
     // the rect's size is the anchors' span of the parent plus sizeDelta.
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
 
         Vector2 m_anchorMin = new Vector2(0.5f, 0.5f), m_anchorMax = new Vector2(0.5f, 0.5f), m_pivot = new Vector2(0.5f, 0.5f);
         Vector2 m_anchoredPosition, m_sizeDelta = new Vector2(100f, 100f);
@@ -147,11 +143,6 @@ namespace UnityEngine
         public Vector2 pivot { get => m_pivot; set => m_pivot = value; }
         public Vector2 sizeDelta { get => m_sizeDelta; set => m_sizeDelta = value; }
         public Vector2 anchoredPosition { get => m_anchoredPosition; set => m_anchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_anchoredPosition.x, m_anchoredPosition.y, m_z);
-            set { m_anchoredPosition = value; m_z = value.z; }
-        }
 
         public Vector2 offsetMin
         {
@@ -198,13 +189,6 @@ namespace UnityEngine
         {
             get { Vector2 xy = AnchorReference + m_anchoredPosition; return new Vector3(xy.x, xy.y, m_z); }
             set { m_anchoredPosition = (Vector2)value - AnchorReference; m_z = value.z; }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            float span = (i == 0 ? ParentRect.width : ParentRect.height) * ((i == 0 ? m_anchorMax.x - m_anchorMin.x : m_anchorMax.y - m_anchorMin.y));
-            if (i == 0) m_sizeDelta.x = size - span; else m_sizeDelta.y = size - span;
         }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)

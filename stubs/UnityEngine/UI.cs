@@ -13,7 +13,6 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public bool overrideSorting { get; set; }
-        public int sortingOrder { get; set; }
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
     }
 
@@ -50,8 +49,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] readonly List<UnityAction> m_Calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
-        public void RemoveAllListeners() => m_Calls.Clear();
         public void Invoke()
         {
             foreach (UnityAction call in m_Calls.ToArray()) call();
@@ -85,16 +82,12 @@ namespace UnityEngine.UI
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public int fillOrigin { get; set; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get; set; } = true;
-        public bool preserveAspect { get; set; }
     }
 
     public class Selectable : UIBehaviour
     {
-        static readonly List<Selectable> s_Selectables = new List<Selectable>();
         bool m_Interactable = true;
 
-        public static int allSelectableCount => s_Selectables.Count;
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
 
         // Interactable unless this or a parent CanvasGroup (up to one that ignores its parents) turns interaction off.
@@ -113,8 +106,8 @@ namespace UnityEngine.UI
 
         public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
 
-        protected virtual void OnEnable() => s_Selectables.Add(this);
-        protected virtual void OnDisable() => s_Selectables.Remove(this);
+        // Runs when the selectable is enabled; the plugin patches it to register buttons.
+        protected virtual void OnEnable() { }
     }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
@@ -153,16 +146,8 @@ namespace UnityEngine.UI
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
         public bool inertia { get => m_Inertia; set => m_Inertia = value; }
         public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
-        public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
         public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
 
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(GetNormalized(0), GetNormalized(1));
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
-        public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
 
         public virtual void StopMovement() => m_Velocity = Vector2.zero;
 
@@ -222,27 +207,6 @@ namespace UnityEngine.UI
             var b = new Bounds(toView.MultiplyPoint3x4(s_Corners[0]), Vector3.zero);
             for (int i = 1; i < 4; i++) b.Encapsulate(toView.MultiplyPoint3x4(s_Corners[i]));
             return b;
-        }
-
-        float GetNormalized(int axis)
-        {
-            if (m_Content == null) return 0f;
-            Bounds view = ViewBounds(), bounds = ContentBounds();
-            float hidden = bounds.size[axis] - view.size[axis];
-            if (hidden <= 0f) return view.min[axis] > bounds.min[axis] ? 1f : 0f;
-            return (view.min[axis] - bounds.min[axis]) / hidden;
-        }
-
-        void SetNormalized(float value, int axis)
-        {
-            if (m_Content == null) return;
-            Bounds view = ViewBounds(), bounds = ContentBounds();
-            float hidden = bounds.size[axis] - view.size[axis];
-            float delta = view.min[axis] - value * hidden - bounds.min[axis];
-            if (Mathf.Abs(delta) <= 0.01f) return;
-            Vector2 p = m_Content.anchoredPosition;
-            p[axis] += delta;
-            m_Content.anchoredPosition = p;
         }
     }
 

@@ -27,7 +27,6 @@ public class Character : MonoBehaviour
 
     public float GetHealth() => m_health;
     public float GetMaxHealth() => m_maxHealth;
-    public void SetHealth(float health) => m_health = Mathf.Clamp(health, 0f, m_maxHealth);
     public bool IsCrouching() => m_crouchToggled;
     public List<StatusEffect> GetStatusEffects() => m_statusEffectList;
 
@@ -425,7 +424,6 @@ public class ZInput
     public static bool IsTouchActive() => Mode == InputMode.Touch;
     public static Vector3 pointerPosition => Input.mousePosition;
 
-    public void AddButton(string name, KeyCode key) => m_buttons[name] = key;
     public static bool GetButton(string name) => instance != null && instance.m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
     public static bool GetButtonDown(string name) => instance != null && instance.m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);

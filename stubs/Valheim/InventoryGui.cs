@@ -134,7 +134,6 @@ public class TabHandler : MonoBehaviour
 
     private void Start() => SetActiveTab(m_selected, true, false);
 
-    public int GetActiveTab() => m_selected;
 
     public void SetActiveTab(int index, bool forceSelect = false, bool invokeOnClick = true)
     {

@@ -171,17 +171,14 @@ public class Inventory
 {
     public Action m_onChanged;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width, m_height;
 
     public Inventory(string name, int width, int height)
     {
-        m_name = name;
         m_width = width;
         m_height = height;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -194,7 +191,6 @@ public class Inventory
         return null;
     }
 
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     public int CountItems(string name)
     {

@@ -235,8 +235,6 @@ public class Console : MonoBehaviour
         m_chatWindow = UiBuild.Img("Console", transform, 0f, 300f, 1800f, 400f).gameObject;
         m_chatWindow.SetActive(false);
     }
-
-    public void SetVisible(bool visible) => m_chatWindow.SetActive(visible);
 }
 
 public class Chat : MonoBehaviour

@@ -31,11 +31,8 @@ public class Minimap : MonoBehaviour
     private readonly List<PinData> m_pins = new List<PinData>();
     private readonly bool[] m_visibleIconTypes = new bool[14];
     private MapMode m_mode = MapMode.None;
-    private Vector3 m_namePinPos;
 
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
-    public MapMode GetMapMode() => m_mode;
-    public List<PinData> GetPins() => m_pins;
 
     private void Awake()
     {
@@ -165,16 +162,7 @@ public class Minimap : MonoBehaviour
     public void ShowPinNameInput(Vector3 pos)
     {
         if (m_mode != MapMode.Large) return;
-        m_namePinPos = pos;
         m_nameInput.GetComponentInChildren<TMP_Text>(true).text = "";
         m_nameInput.gameObject.SetActive(true);
-    }
-
-    // The name box was submitted: adds the named pin.
-    public void OnPinTextEntered(string text)
-    {
-        if (!m_nameInput.gameObject.activeSelf) return;
-        m_nameInput.gameObject.SetActive(false);
-        AddPin(m_namePinPos, PinType.Icon0, text, true, false);
     }
 }
