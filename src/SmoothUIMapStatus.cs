@@ -24,6 +24,10 @@ internal sealed class SmoothUIMapStatusDriver : MonoBehaviour
     /// </summary>
     private readonly HashSet<int> _seenEffects = new();
     private readonly HashSet<int> _currentEffects = new();
+    /// <summary>
+    /// The visual that last held each rect, whose base values a later visual in that rect keeps.
+    /// </summary>
+    private readonly Dictionary<RectTransform, EffectVisual> _slotVisuals = new();
 
     private Hud _hud;
     private MapStatusVisibilitySystem.MinimapSlideGate _minimapGate;
@@ -261,23 +265,26 @@ internal sealed class SmoothUIMapStatusDriver : MonoBehaviour
             var hash = status.NameHash();
             _currentEffects.Add(hash);
             // Rebuilt when the hash is new, when the status has moved to another rect, or when the
-            // group was destroyed; base values are taken from the group as it is found then.
+            // group was destroyed. Base values come from the visual that held the rect before, as
+            // the plugin may have faded its group; a group not yet touched is read as found.
             if (!_effects.TryGetValue(hash, out var visual) || visual.Root != rect || visual.Group == null)
             {
                 var group = rect.GetComponent<CanvasGroup>();
                 if (group == null) group = rect.gameObject.AddComponent<CanvasGroup>();
+                var held = _slotVisuals.TryGetValue(rect, out var prior) && prior.Group == group;
                 visual = new EffectVisual
                 {
                     Hash = hash,
                     Root = rect,
                     Group = group,
-                    BaseAlpha = group.alpha,
-                    BaseInteractable = group.interactable,
-                    BaseBlocksRaycasts = group.blocksRaycasts,
+                    BaseAlpha = held ? prior.BaseAlpha : group.alpha,
+                    BaseInteractable = held ? prior.BaseInteractable : group.interactable,
+                    BaseBlocksRaycasts = held ? prior.BaseBlocksRaycasts : group.blocksRaycasts,
                     RevealUntil = 0f,
                     Ending = false
                 };
                 _effects[hash] = visual;
+                _slotVisuals[rect] = visual;
                 // New visuals start invisible only while the feature runs, so they fade in instead
                 // of appearing at once.
                 if (SolneDexPlugin.HudEnabled.Value && SolneDexPlugin.DynamicStatusEffects.Value)

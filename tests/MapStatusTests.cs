@@ -209,5 +209,30 @@ namespace SolneDex.Tests
             Assert.Equal(0f, rested.alpha);
             Assert.Equal(1f, wet.alpha);
         }
+
+        // J15: an effect that moves to another icon slot keeps the base the game gave that slot, not
+        // the plugin's fade, with the activator and when the dynamic HUD is switched off.
+        [Fact]
+        public void MovedStatusIconsKeepTheirSlotsBase()
+        {
+            Player player = Game.Player;
+            foreach (string name in new[] { "Warm", "Rested", "Sheltered" })
+                player.AddStatusEffect(new StatusEffect { m_name = name });
+            Game.Step(1.5f);
+            Transform list = Game.Hud.m_statusEffectListRoot;
+            CanvasGroup rested = list.GetChild(0).GetComponent<CanvasGroup>(), sheltered = list.GetChild(1).GetComponent<CanvasGroup>();
+            Assert.Equal(0f, rested.alpha);
+            player.RemoveStatusEffect(new StatusEffect { m_name = "Warm" }.NameHash());
+            Input.SetKey(Activator, true);
+            Game.Step(0.5f);
+            Assert.Equal(1f, rested.alpha);
+            Assert.Equal(1f, sheltered.alpha);
+            Input.SetKey(Activator, false);
+            Game.Step(0.5f);
+            Assert.Equal(0f, sheltered.alpha);
+            SolneDexPlugin.HudEnabled.Value = false;
+            Game.Step(Game.Frame);
+            Assert.Equal(1f, sheltered.alpha);
+        }
     }
 }
