@@ -39,7 +39,7 @@ internal static class SmoothUIStaminaFadePatch
     [HarmonyPostfix]
     private static void Postfix(Hud __instance)
     {
-        if (!SolneDexPlugin.HudEnabled.Value) return;
+        if (!SolneDexPlugin.Enabled.Value) return;
         if (!SolneDexPlugin.DynamicStamina.Value) return;
         if (__instance == null || __instance.m_staminaAnimator == null) return;
         // This runs after the game's update each call, so it overrides any fade-out just set. With
@@ -54,7 +54,7 @@ internal static class SmoothUIEitrFadePatch
     [HarmonyPostfix]
     private static void Postfix(Hud __instance)
     {
-        if (!SolneDexPlugin.HudEnabled.Value) return;
+        if (!SolneDexPlugin.Enabled.Value) return;
         if (!SolneDexPlugin.DynamicEitr.Value) return;
         if (__instance == null || __instance.m_eitrAnimator == null) return;
         __instance.m_eitrAnimator.SetBool("Visible", true);
@@ -67,7 +67,7 @@ internal static class SmoothUIAdrenalineFadePatch
     [HarmonyPostfix]
     private static void Postfix(Hud __instance)
     {
-        if (!SolneDexPlugin.HudEnabled.Value) return;
+        if (!SolneDexPlugin.Enabled.Value) return;
         if (!SolneDexPlugin.DynamicAdrenaline.Value) return;
         if (__instance == null || __instance.m_adrenalineAnimator == null) return;
         __instance.m_adrenalineAnimator.SetBool("Visible", true);

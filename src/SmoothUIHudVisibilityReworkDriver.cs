@@ -487,13 +487,15 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
     private void BindCdevQuickSlots()
     {
         // allAlive is false for an empty list, so the slots are rescanned every bind tick until at
-        // least one is found. One dead gate drops and rebuilds all of them.
+        // least one is found. One dead gate drops and rebuilds all of them; the live ones give back
+        // their base first, so the new gates capture it and not the plugin's fade.
         bool allAlive = _cdevGates.Count > 0;
         foreach (HudVisibilityReworkSystem.CanvasFadeGate gate in _cdevGates)
             allAlive &= gate.IsAlive;
         if (allAlive || _hud.m_gpRoot == null)
             return;
 
+        RestoreCdevQuickSlots();
         _cdevGates.Clear();
         Transform parent = _hud.m_gpRoot.parent;
         for (int i = 1; i <= 3; ++i)

@@ -114,7 +114,8 @@ namespace SolneDex.Tests
         }
 
         // J5: the Azu quick access bar and the CDEV quick slots follow the hotbar; a CDEV selection
-        // change reveals only while the gamepad is active; the Azu option off leaves its bar shown.
+        // change reveals only while the gamepad is active; the Azu option off leaves its bar shown;
+        // a CDEV slot gone leaves the others their base (J11: the master switch restores it).
         [Fact]
         public void QuickSlotAddOnsFollowTheHotbar()
         {
@@ -155,6 +156,18 @@ namespace SolneDex.Tests
                 Game.Step(Game.Frame);
                 Shown(azu.alpha);
                 Hidden(hotbar.alpha);
+
+                Object.Destroy(cdev[1].gameObject);
+                Game.Step(1.2f);
+                Activator(true);
+                Game.Step(0.3f);
+                Shown(cdev[0].alpha);
+                Shown(cdev[2].alpha);
+                Activator(false);
+                Game.Step(0.3f);
+                SolneDexPlugin.HudEnabled.Value = false;
+                Game.Step(Game.Frame);
+                Shown(cdev[2].alpha);
             }
             finally { CDEV.EquipmentSlots.GamepadQuickSlots.Selected = 0; }
         }
@@ -301,7 +314,8 @@ namespace SolneDex.Tests
 
         // J8: a zero-max bar stays hidden even with the activator; adrenaline shows above zero and
         // hides without delay; hidden bars neither interact nor block; the game's own hide of the
-        // animator is overridden unless the fading option is off.
+        // animator is overridden while animations are on, whatever the dynamic HUD switch, unless
+        // the fading option is off.
         [Fact]
         public void ResourceBarRules()
         {
@@ -325,6 +339,15 @@ namespace SolneDex.Tests
             P.m_adrenaline = 0f;
             Game.Step(0.3f);
             Hidden(adrenaline.alpha);
+
+            SolneDexPlugin.HudEnabled.Value = false;
+            Game.Step(Game.Frame);
+            Assert.True(H.m_staminaAnimator.GetBool("Visible"));
+            SolneDexPlugin.HudEnabled.Value = true;
+            SolneDexPlugin.Enabled.Value = false;
+            Game.Step(Game.Frame);
+            Assert.False(H.m_staminaAnimator.GetBool("Visible"));
+            SolneDexPlugin.Enabled.Value = true;
 
             SolneDexPlugin.ResourceFading.Value = false;
             Game.Step(Game.Frame);
