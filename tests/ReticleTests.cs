@@ -269,6 +269,8 @@ namespace SolneDex.Tests
             Assert.Equal(0.15f, RingScale(), 3);
             Game.Step(0.25f);
             Assert.Equal(0f, RingScale());
+            // The release is learned from the attack's one trigger, 0.4 s in, not from its last burst.
+            Assert.Equal(0.575f, WindUp(staff), 3);
         }
 
         [Fact]

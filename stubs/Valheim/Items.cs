@@ -78,8 +78,10 @@ public class Attack
     {
         if (m_done) return;
         m_time += dt;
-        while (!m_done && m_fired < m_projectileBursts && m_time >= m_triggerTime + m_fired * m_burstInterval)
-            OnAttackTrigger();
+        // The attack triggers once, firing its first burst; the later bursts follow on its own update.
+        if (m_fired == 0 && m_time >= m_triggerTime) OnAttackTrigger();
+        while (!m_done && m_fired > 0 && m_fired < m_projectileBursts && m_time >= m_triggerTime + m_fired * m_burstInterval)
+            m_fired++;
         if (!m_done && m_fired >= m_projectileBursts && m_time >= Mathf.Max(m_duration, m_triggerTime + (m_projectileBursts - 1) * m_burstInterval))
             Stop();
     }
