@@ -81,9 +81,7 @@ namespace SolneDex.Tests
             for (int i = 0; i < count; i++) Learn("Item" + i, 1, wood, 1);
             gui.Show();
             Game.Step(1f);
-            ScrollRect scroll = gui.m_recipeEnsureVisible.GetComponent<ScrollRect>();
-            scroll.scrollSensitivity = 40f;
-            return scroll;
+            return gui.m_recipeEnsureVisible.GetComponent<ScrollRect>();
         }
 
         [Fact]

@@ -133,7 +133,7 @@ namespace SolneDex.Tests
         public void TooltipsFadeAndScaleIn()
         {
             Game.Gui.Show();
-            UITooltip tip = Game.Gui.m_craftButton.gameObject.AddComponent<UITooltip>();
+            UITooltip tip = Game.Gui.m_craftButton.GetComponent<UITooltip>();
             Send(tip, ExecuteEvents.pointerEnterHandler);
             Game.Step(3 * Game.Frame);
             Transform shown = tip.transform.root.Find("Tooltip");

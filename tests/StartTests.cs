@@ -170,23 +170,17 @@ namespace SolneDex.Tests
             Assert.True(frame.enabled);
 
             // A wheel glide stops where it is when smooth scrolling goes off.
-            var view = new GameObject("View", typeof(RectTransform));
-            var content = new GameObject("Content", typeof(RectTransform));
-            content.transform.SetParent(view.transform, false);
-            ((RectTransform)view.transform).sizeDelta = new Vector2(100f, 100f);
-            ((RectTransform)content.transform).sizeDelta = new Vector2(100f, 1000f);
-            ScrollRect scroll = view.AddComponent<ScrollRect>();
-            scroll.content = (RectTransform)content.transform;
-            scroll.horizontal = false;
-            scroll.scrollSensitivity = 100f;
+            for (int i = 0; i < 40; i++) Game.Player.m_knownRecipes.Add(new Recipe { m_item = Game.Create<ItemDrop>("Item" + i) });
+            Game.Gui.Show();
+            Game.Step(1f);
+            ScrollRect scroll = Game.Gui.m_recipeEnsureVisible.GetComponent<ScrollRect>();
             scroll.OnScroll(new PointerEventData(null) { scrollDelta = new Vector2(0f, -3f) });
             Game.Step(0.05f);
             float y = scroll.content.anchoredPosition.y;
-            Assert.InRange(y, 1f, 299f);
+            Assert.InRange(y, 1f, 119f);
             SolneDexPlugin.SmoothScrolling.Value = false;
             Game.Step(0.3f);
             Assert.Equal(y, scroll.content.anchoredPosition.y);
-            UnityEngine.Object.DestroyImmediate(view);
         }
 
         // J4: destroying the plugin puts back what it changed, for good, and removes its patches.

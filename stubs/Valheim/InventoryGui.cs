@@ -321,6 +321,8 @@ public class InventoryGui : MonoBehaviour
         m_tabCraft.interactable = false;
         m_tabCraft.onClick.AddListener(OnTabCraftPressed);
         m_tabUpgrade.onClick.AddListener(OnTabUpgradePressed);
+        m_tabCraft.gameObject.AddComponent<UITooltip>().m_text = "Craft new items";
+        m_tabUpgrade.gameObject.AddComponent<UITooltip>().m_text = "Upgrade carried items";
 
         RectTransform list = UiBuild.Rect("RecipeList", crafting, -200f, 0f, 280f, 480f);
         list.gameObject.AddComponent<Image>();
@@ -332,6 +334,7 @@ public class InventoryGui : MonoBehaviour
         scroll.viewport = viewport;
         scroll.horizontal = false;
         scroll.vertical = true;
+        scroll.scrollSensitivity = 40f;
 
         RectTransform details = UiBuild.Rect("Decription", crafting, 150f, 0f, 380f, 480f);
         m_recipeIcon = UiBuild.Img("icon", details, -140f, 200f);
@@ -351,6 +354,7 @@ public class InventoryGui : MonoBehaviour
             UiBuild.Img("res_icon", slot, 0f, 10f, 48f, 48f);
             UiBuild.Text("res_name", slot, "", 0f, -25f, 80f, 18f);
             UiBuild.Text("res_amount", slot, "", 0f, -40f, 80f, 18f);
+            slot.gameObject.AddComponent<UITooltip>();
             m_recipeRequirementList[i] = slot.gameObject;
         }
         RectTransform level = UiBuild.Rect("level", details, 150f, -200f, 60f, 40f);
@@ -358,6 +362,7 @@ public class InventoryGui : MonoBehaviour
         m_minStationLevelText = UiBuild.Text("MinLevelText", level, "", 15f, 0f, 30f, 24f);
         m_craftButton = UiBuild.Btn("CraftButton", details, "Craft", 0f, -200f, 160f, 40f);
         m_craftButton.onClick.AddListener(OnCraftPressed);
+        m_craftButton.gameObject.AddComponent<UITooltip>().m_text = "Craft the selected recipe";
         m_craftProgressPanel = UiBuild.Rect("CraftProgress", details, 0f, -200f, 200f, 40f).gameObject;
         m_craftProgressBar = UiBuild.Bar("bar", m_craftProgressPanel.transform, 0f, 0f, 200f, 16f, Color.yellow);
 
@@ -529,6 +534,8 @@ public class InventoryGui : MonoBehaviour
             int amount = req != null && req.m_resItem != null ? req.GetAmount(quality) : 0;
             // Only the slot's own parts: anything another mod put in the slot is left as it is.
             foreach (string part in new[] { "res_icon", "res_name", "res_amount" }) slot.Find(part).gameObject.SetActive(amount > 0);
+            // The slot's tooltip names the material it asks for.
+            slot.GetComponent<UITooltip>().m_text = amount > 0 ? req.m_resItem.m_itemData.m_shared.m_name : "";
             if (amount <= 0) continue;
             ItemDrop.ItemData res = req.m_resItem.m_itemData;
             slot.Find("res_icon").GetComponent<Image>().sprite = res.GetIcon();
