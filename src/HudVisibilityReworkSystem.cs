@@ -163,10 +163,10 @@ namespace SolneDex
                     rect.height / sourceTexture.height);
                 Vector2 offset = new Vector2(rect.x / sourceTexture.width,
                     rect.y / sourceTexture.height);
-                Graphics.Blit(sourceTexture, temporary, scale, offset);
-                // ReadPixels reads from the active render texture; the previous one is put back in
-                // finally.
+                // Blit makes the temporary active, so the previous target is recorded first and
+                // put back in finally; ReadPixels reads from the active render texture.
                 previous = RenderTexture.active;
+                Graphics.Blit(sourceTexture, temporary, scale, offset);
                 RenderTexture.active = temporary;
                 result = new Texture2D(width, height, TextureFormat.RGBA32, false);
                 result.name = source.name + "_SmoothUI_Unavailable";

@@ -394,7 +394,10 @@ namespace SolneDex.Tests
             Sprite icon = Sprite.Create(atlas, new UnityEngine.Rect(32f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
             P.m_guardianSE = Power(icon);
             P.m_guardianPowerCooldown = 10f;
+            var screen = new RenderTexture(4, 4, 0);
+            RenderTexture.active = screen;
             Game.Step(1.5f);
+            Assert.Same(screen, RenderTexture.active);
             Hidden(A(H.m_gpIcon));
             Assert.Equal(Color.white, H.m_gpIcon.color);
             Texture2D grey = H.m_gpIcon.sprite.texture;
