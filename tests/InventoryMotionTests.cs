@@ -170,6 +170,28 @@ namespace SolneDex.Tests
                 AtRest(slot.m_icon.transform, Vector3.zero);
                 Assert.Equal(1f, slot.m_amount.transform.localScale.x, 3);
             }
+
+            // A grid that its panel refreshes only when the inventory changes eases each frame too.
+            var box = new Inventory("Chest", 4, 2);
+            ItemDrop.ItemData coins = Item("Coins");
+            var grid = new GameObject("ContainerGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
+            grid.transform.SetParent(Game.Gui.m_inventoryRoot.transform, false);
+            grid.UpdateInventory(box, Game.Player, null);
+            box.AddItem(coins);
+            grid.UpdateInventory(box, Game.Player, null);
+            Game.Step(0.5f);
+            to = grid.GetElement(3, 1).transform.position;
+            box.MoveItemToThis(box, coins, 1, 3, 1);
+            grid.UpdateInventory(box, Game.Player, null);
+            Game.Step(Game.Frame);
+            icon = grid.GetElement(3, 1).m_icon.transform.position;
+            for (int frame = 0; frame < 5; frame++)
+            {
+                Game.Step(Game.Frame);
+                Vector3 next = grid.GetElement(3, 1).m_icon.transform.position;
+                Assert.True((next - to).magnitude < (icon - to).magnitude, "eases in " + next);
+                icon = next;
+            }
         }
 
         [Fact]
