@@ -548,7 +548,7 @@ namespace SolneDex
                     // Measured from the icon's baseline, not its drawn position, which still
                     // carries last frame's offset.
                     Transform icon = element.m_icon.transform;
-                    Vector3 current = icon.parent != null ? icon.parent.TransformPoint(state.Parts[0].BasePosition) : GetPrimaryWorld(state);
+                    Vector3 current = icon.parent != null ? icon.parent.TransformPoint(state.Parts[0].BasePosition) : state.Parts[0].BasePosition;
                     // The offset shrinks from the full source offset to zero, so at the end of
                     // travel every part sits on its baseline.
                     move0 = Vector3.LerpUnclamped(state.MoveFromWorld - current, Vector3.zero, t);
