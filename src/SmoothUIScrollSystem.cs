@@ -23,10 +23,11 @@ namespace SolneDex
         private static readonly List<int> Remove = new List<int>();
         private static readonly Vector3[] Corners = new Vector3[4];
         /// <summary>
-        /// Integration substeps are capped at 1/120 s so a long frame stays stable: a 0.05 s frame
-        /// runs six steps.
+        /// Integration substeps are capped at 1/240 s so a long frame stays stable: a 0.05 s frame
+        /// runs twelve steps. The spring is stable while omega times a step is under about 0.83;
+        /// at the top omega of 100 a step gives 0.42.
         /// </summary>
-        private const float MaxStep = 1f / 120f;
+        private const float MaxStep = 1f / 240f;
         private const float SnapDistance = 0.1f;
         /// <summary>
         /// A glide ends within 0.1 units of the target at under 2 units/s.

@@ -283,6 +283,13 @@ namespace SolneDex.Tests
             Game.Step(1.5f);
             Assert.Equal(40f, ListY, 2);
 
+            // At its floor the glide is quick, yet it settles.
+            SolneDexPlugin.ScrollGlide.Value = 0f;
+            Wheel(scroll, -1f);
+            Game.Step(0.5f);
+            Assert.Equal(80f, ListY, 2);
+            SolneDexPlugin.ScrollGlide.Value = 0.3f;
+
             // The right stick picks the next recipe and the list glides to centre it.
             gui.OnSelectedRecipe(Rows()[24].gameObject);
             ZInput.instance.m_inputMode = ZInput.InputMode.Gamepad;
