@@ -86,16 +86,16 @@ namespace SolneDex
         internal static void UnregisterElement(InventoryElement element)
         {
             State state;
-            // ReferenceEquals lets a destroyed element, which compares equal to null in Unity,
-            // still be unregistered.
+            // ReferenceEquals lets a destroyed element, grid or transform, which compares equal to
+            // null in Unity, still be unregistered and dropped from its map.
             if (ReferenceEquals(element, null) || !States.TryGetValue(element, out state)) return;
             RestoreState(state);
             Deactivate(state);
             DetachInput(state);
             State selected;
-            if (state.Grid != null && GamepadSelections.TryGetValue(state.Grid, out selected) && ReferenceEquals(selected, state))
+            if (!ReferenceEquals(state.Grid, null) && GamepadSelections.TryGetValue(state.Grid, out selected) && ReferenceEquals(selected, state))
                 GamepadSelections.Remove(state.Grid);
-            if (state.Root != null)
+            if (!ReferenceEquals(state.Root, null))
                 RootStates.Remove(state.Root);
             States.Remove(element);
         }
