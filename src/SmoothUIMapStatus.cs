@@ -272,6 +272,7 @@ internal sealed class SmoothUIMapStatusDriver : MonoBehaviour
                 var group = rect.GetComponent<CanvasGroup>();
                 if (group == null) group = rect.gameObject.AddComponent<CanvasGroup>();
                 var held = _slotVisuals.TryGetValue(rect, out var prior) && prior.Group == group;
+                var moved = visual != null;
                 visual = new EffectVisual
                 {
                     Hash = hash,
@@ -280,14 +281,15 @@ internal sealed class SmoothUIMapStatusDriver : MonoBehaviour
                     BaseAlpha = held ? prior.BaseAlpha : group.alpha,
                     BaseInteractable = held ? prior.BaseInteractable : group.interactable,
                     BaseBlocksRaycasts = held ? prior.BaseBlocksRaycasts : group.blocksRaycasts,
-                    RevealUntil = 0f,
+                    RevealUntil = moved ? visual.RevealUntil : 0f,
                     Ending = false
                 };
                 _effects[hash] = visual;
                 _slotVisuals[rect] = visual;
                 // New visuals start invisible only while the feature runs, so they fade in instead
-                // of appearing at once.
-                if (SolneDexPlugin.HudEnabled.Value && SolneDexPlugin.DynamicStatusEffects.Value)
+                // of appearing at once; a status that moved into a rect the plugin holds keeps its
+                // reveal and fades on from that rect's alpha.
+                if (!(moved && held) && SolneDexPlugin.HudEnabled.Value && SolneDexPlugin.DynamicStatusEffects.Value)
                 {
                     group.alpha = 0f;
                     group.interactable = false;

@@ -233,6 +233,20 @@ namespace SolneDex.Tests
             SolneDexPlugin.HudEnabled.Value = false;
             Game.Step(Game.Frame);
             Assert.Equal(1f, sheltered.alpha);
+
+            // A status moving up a slot keeps its own reveal: a new one its full second, and with
+            // the activator held it does not blink.
+            SolneDexPlugin.HudEnabled.Value = true;
+            player.AddStatusEffect(new StatusEffect { m_name = "Wet" });
+            Game.Step(0.3f);
+            player.RemoveStatusEffect(new StatusEffect { m_name = "Rested" }.NameHash());
+            Game.Step(0.5f);
+            Assert.Equal(1f, sheltered.alpha);
+            Input.SetKey(Activator, true);
+            Game.Step(0.5f);
+            player.RemoveStatusEffect(new StatusEffect { m_name = "Sheltered" }.NameHash());
+            Game.Step(Game.Frame);
+            Assert.Equal(1f, rested.alpha);
         }
     }
 }
