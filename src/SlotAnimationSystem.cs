@@ -166,8 +166,13 @@ namespace SolneDex
                 RectTransform selected = grid.GetGamepadSelectedElement();
                 if (selected != null) RootStates.TryGetValue(selected, out current);
             }
-            // Selection unchanged, including both null: nothing to wake.
-            if (ReferenceEquals(previous, current)) return;
+            // Selection unchanged, including both null: nothing to wake, unless the selected slot
+            // was put to rest while hidden or while the gamepad was not in use.
+            if (ReferenceEquals(previous, current))
+            {
+                if (current != null && current.ActiveIndex < 0) ActivateWithFreshBase(current);
+                return;
+            }
             if (previous != null)
             {
                 previous.GamepadSelected = false;

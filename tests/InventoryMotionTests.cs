@@ -96,6 +96,13 @@ namespace SolneDex.Tests
             Game.Step(0.5f);
             Assert.Equal(1f, Slot(0, 0).transform.localScale.x, 3);
             Assert.Equal(1.06f, Slot(1, 0).transform.localScale.x, 2);
+
+            // Closed and opened again, the same selected slot grows again.
+            Game.Gui.Hide();
+            Game.Step(0.5f);
+            Game.Gui.Show();
+            Game.Step(0.5f);
+            Assert.Equal(1.06f, Slot(1, 0).transform.localScale.x, 2);
         }
 
         [Fact]
