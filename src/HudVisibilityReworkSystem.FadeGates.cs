@@ -32,11 +32,11 @@ namespace SolneDex
             internal bool IsAlive => _root != null && _group != null;
 
             internal CanvasFadeGate(GameObject root, bool startHidden,
-                bool blocksRaycasts = false, bool canInteract = false)
+                bool touchOnlyRaycasts = false, bool preserveInteractable = false)
             {
                 _root = root;
-                _touchOnlyRaycasts = blocksRaycasts;
-                _preserveInteractable = canInteract;
+                _touchOnlyRaycasts = touchOnlyRaycasts;
+                _preserveInteractable = preserveInteractable;
                 // With no root the gate stays inert, and IsAlive is false.
                 if (_root == null) return;
                 _group = _root.GetComponent<CanvasGroup>();

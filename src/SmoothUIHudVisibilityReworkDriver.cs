@@ -79,27 +79,27 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
             _hotbarGate = new HudVisibilityReworkSystem.CanvasFadeGate(
                 hotbar.gameObject,
                 SolneDexPlugin.DynamicHotbar.Value,
-                canInteract: true,
-                blocksRaycasts: true);
+                preserveInteractable: true,
+                touchOnlyRaycasts: true);
         }
 
         _staminaGate = new HudVisibilityReworkSystem.CanvasFadeGate(
             _hud.m_staminaBar2Root != null ? _hud.m_staminaBar2Root.gameObject : null,
             SolneDexPlugin.DynamicStamina.Value,
-            canInteract: false,
-            blocksRaycasts: false);
+            preserveInteractable: false,
+            touchOnlyRaycasts: false);
 
         _eitrGate = new HudVisibilityReworkSystem.CanvasFadeGate(
             _hud.m_eitrBarRoot != null ? _hud.m_eitrBarRoot.gameObject : null,
             SolneDexPlugin.DynamicEitr.Value,
-            canInteract: false,
-            blocksRaycasts: false);
+            preserveInteractable: false,
+            touchOnlyRaycasts: false);
 
         _adrenalineGate = new HudVisibilityReworkSystem.CanvasFadeGate(
             _hud.m_adrenalineBarRoot != null ? _hud.m_adrenalineBarRoot.gameObject : null,
             SolneDexPlugin.DynamicAdrenaline.Value,
-            canInteract: false,
-            blocksRaycasts: false);
+            preserveInteractable: false,
+            touchOnlyRaycasts: false);
 
         // Food must be collected first: health collection leaves out every graphic already claimed
         // by food on the shared panel.
@@ -386,8 +386,8 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
                 _quickbarGate = new HudVisibilityReworkSystem.CanvasFadeGate(
                     azu.gameObject,
                     SolneDexPlugin.DynamicHotbar.Value,
-                    canInteract: false,
-                    blocksRaycasts: true);
+                    preserveInteractable: false,
+                    touchOnlyRaycasts: true);
             }
         }
 
@@ -395,13 +395,13 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
         {
             GameObject weight = TryGetGameObject(TryGetPluginStaticMember("shudnal.MyLittleUI", "MyLittleUI.InventoryPanel", "weight"));
             if (weight != null)
-                _mluiWeightGate = new HudVisibilityReworkSystem.CanvasFadeGate(weight, SolneDexPlugin.DynamicMluiWeight.Value, canInteract: false, blocksRaycasts: false);
+                _mluiWeightGate = new HudVisibilityReworkSystem.CanvasFadeGate(weight, SolneDexPlugin.DynamicMluiWeight.Value, preserveInteractable: false, touchOnlyRaycasts: false);
         }
         if (_mluiSlotsGate == null || !_mluiSlotsGate.IsAlive)
         {
             GameObject slots = TryGetGameObject(TryGetPluginStaticMember("shudnal.MyLittleUI", "MyLittleUI.InventoryPanel", "slots"));
             if (slots != null)
-                _mluiSlotsGate = new HudVisibilityReworkSystem.CanvasFadeGate(slots, SolneDexPlugin.DynamicMluiSlots.Value, canInteract: false, blocksRaycasts: false);
+                _mluiSlotsGate = new HudVisibilityReworkSystem.CanvasFadeGate(slots, SolneDexPlugin.DynamicMluiSlots.Value, preserveInteractable: false, touchOnlyRaycasts: false);
         }
     }
 
@@ -506,8 +506,8 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
                 _cdevGates.Add(new HudVisibilityReworkSystem.CanvasFadeGate(
                     slot.gameObject,
                     SolneDexPlugin.DynamicHotbar.Value,
-                    canInteract: false,
-                    blocksRaycasts: true));
+                    preserveInteractable: false,
+                    touchOnlyRaycasts: true));
         }
     }
 
