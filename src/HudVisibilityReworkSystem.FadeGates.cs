@@ -90,10 +90,9 @@ namespace SolneDex
                     ? _baseInteractable : visible && _baseInteractable;
                 if (_group.interactable != interactable) _group.interactable = interactable;
                 // Touch-only gates block raycasts only while touch input is active.
-                bool blocks = !visible ? false
-                    : _touchOnlyRaycasts
-                        ? _baseBlocksRaycasts && ZInput.IsTouchActive()
-                        : _baseBlocksRaycasts;
+                bool blocks = visible && (_touchOnlyRaycasts
+                    ? _baseBlocksRaycasts && ZInput.IsTouchActive()
+                    : _baseBlocksRaycasts);
                 if (_group.blocksRaycasts != blocks) _group.blocksRaycasts = blocks;
             }
         }
