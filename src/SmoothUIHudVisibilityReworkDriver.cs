@@ -546,7 +546,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
             && (ZInput.GetButtonDown("JoyHotbarLeft") || ZInput.GetButtonDown("JoyHotbarRight")))
         {
             // Max keeps a longer reveal that is already pending from being cut short.
-            _hotbarRevealUntil = Mathf.Max(_hotbarRevealUntil, Time.unscaledTime + 1f);
+            _hotbarRevealUntil = Mathf.Max(_hotbarRevealUntil, Time.unscaledTime + HudVisibilityReworkSystem.HotbarHideDelay);
         }
         int selected = CdevSelected();
         // The last selection is stored even when no reveal fires, so a change made while the
@@ -554,7 +554,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
         if (selected != _lastCdevSelected)
         {
             if (SolneDexPlugin.HotbarCycle.Value && ZInput.IsGamepadActive())
-                _hotbarRevealUntil = Mathf.Max(_hotbarRevealUntil, Time.unscaledTime + 1f);
+                _hotbarRevealUntil = Mathf.Max(_hotbarRevealUntil, Time.unscaledTime + HudVisibilityReworkSystem.HotbarHideDelay);
             _lastCdevSelected = selected;
         }
 
@@ -562,7 +562,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
         // Falling edge of an equip action: the hotbar stays up 0.25 s after the action ends
         // instead of vanishing in the same frame.
         if (_hotbarActionWasActive && !commandReveal)
-            _hotbarRevealUntil = Mathf.Max(_hotbarRevealUntil, Time.unscaledTime + 0.25f);
+            _hotbarRevealUntil = Mathf.Max(_hotbarRevealUntil, Time.unscaledTime + HudVisibilityReworkSystem.HotbarPostActionHoldSeconds);
         _hotbarActionWasActive = commandReveal;
 
         bool heldItemReveal = SolneDexPlugin.HotbarHeldItem.Value
@@ -778,7 +778,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
                 // is not below 60, so it is not the final minute. Zero or negative time never
                 // counts.
                 float seconds = food.m_time / Mathf.Max(0.001f, Game.m_foodRate);
-                if (SolneDexPlugin.FoodFinalMinute.Value && seconds > 0f && seconds < 60f)
+                if (SolneDexPlugin.FoodFinalMinute.Value && seconds > 0f && seconds < HudVisibilityReworkSystem.FoodExpiryFlashSeconds)
                     finalMinute = true;
             }
         }
@@ -794,7 +794,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
             _foodReplaceableState.Remove(_staleFoods[i]);
 
         if (refreshed && SolneDexPlugin.FoodStateChanges.Value)
-            _foodReplaceableRevealUntil = Time.unscaledTime + 1f;
+            _foodReplaceableRevealUntil = Time.unscaledTime + HudVisibilityReworkSystem.FoodReplaceableRevealSeconds;
         bool stateChangeReveal = SolneDexPlugin.FoodStateChanges.Value
                                  && (Time.unscaledTime < _foodReplaceableRevealUntil
                                      || HudVisibilityReworkSystem.FoodRecentlyEaten);
@@ -819,7 +819,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
                 // 1 s after. A max of 0.001 or less keeps them hidden even with the activator
                 // held.
                 bool wanted = max > 0.001f && ((SolneDexPlugin.StaminaActivator.Value && activator) || value < max - 0.001f);
-                _staminaGate.Update(wanted, dt, hideDelay: 1f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
+                _staminaGate.Update(wanted, dt, hideDelay: HudVisibilityReworkSystem.ResourceHideDelay, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
             }
             else
             {
@@ -834,7 +834,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
                 float value = player.GetEitr();
                 float max = Mathf.Max(0f, player.GetMaxEitr());
                 bool wanted = max > 0.001f && ((SolneDexPlugin.EitrActivator.Value && activator) || value < max - 0.001f);
-                _eitrGate.Update(wanted, dt, hideDelay: 1f, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
+                _eitrGate.Update(wanted, dt, hideDelay: HudVisibilityReworkSystem.ResourceHideDelay, SolneDexPlugin.ResourceFadeSeconds.Value, SolneDexPlugin.ResourceFadeSeconds.Value);
             }
             else
             {
@@ -887,7 +887,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
         // Cooldown ending means more than 0 and at most 5 seconds left.
         bool cooldownEnding = SolneDexPlugin.ForsakenCooldownEnding.Value
                               && onCooldown
-                              && cooldown <= 5f;
+                              && cooldown <= HudVisibilityReworkSystem.ForsakenPreviewSeconds;
 
         bool wanted = hasPower
                       && ((SolneDexPlugin.ForsakenCombat.Value && combat)
@@ -1010,7 +1010,9 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
         // If an equip action is already revealing the hotbar, its falling edge adds 0.25 s anyway,
         // so only 0.25 s is added here; otherwise 0.75 s. Max keeps any longer reveal already
         // pending.
-        float seconds = _hotbarActionWasActive ? 0.25f : 0.75f;
+        float seconds = _hotbarActionWasActive
+            ? HudVisibilityReworkSystem.HotbarPostActionHoldSeconds
+            : HudVisibilityReworkSystem.HotbarInstantEquipRevealSeconds;
         _hotbarRevealUntil = Mathf.Max(_hotbarRevealUntil, Time.unscaledTime + seconds);
     }
 
