@@ -420,9 +420,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
             {
                 // The dynamic HUD system is disabled, so only the Smooth UI
                 // resource bars remain active.
-                float idleDt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
-                bool idleActivator = MapStatusVisibilitySystem.ActivatorHeld;
-                UpdateResourceBars(idlePlayer, idleActivator, idleDt);
+                UpdateResourceBars(idlePlayer, MapStatusVisibilitySystem.ActivatorHeld, SolneDexPlugin.Dt);
             }
             else
             {
@@ -442,7 +440,7 @@ internal sealed class SmoothUIHudVisibilityReworkDriver : MonoBehaviour
 
         // Unscaled time keeps fades running when the time scale is zero. The 0.05 cap limits one
         // long frame to 50 ms of fade progress.
-        float dt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
+        float dt = SolneDexPlugin.Dt;
         bool inventoryOpen = InventoryGui.IsVisible();
         bool combat = HudVisibilityReworkSystem.IsCombatRelevant(player);
         bool activator = MapStatusVisibilitySystem.ActivatorHeld;

@@ -114,7 +114,7 @@ internal sealed class SmoothUIMapStatusDriver : MonoBehaviour
 
         // Caps the step at 0.05 s, so after a 0.5 s hitch the fades advance as if 0.05 s had
         // passed instead of jumping most of the way.
-        var dt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
+        var dt = SolneDexPlugin.Dt;
         var player = Player.m_localPlayer;
         var reveal = player != null && player.GetControlledShip() != null;
         if (!SolneDexPlugin.HudEnabled.Value)
