@@ -300,11 +300,11 @@ internal sealed class SmoothUIMapStatusDriver : MonoBehaviour
             // left; untimed statuses never do.
             visual.Ending = SolneDexPlugin.StatusEffectsEnding.Value
                 && status.m_ttl > 0f && status.GetRemaningTime() > 0f
-                && status.GetRemaningTime() <= 5f;
+                && status.GetRemaningTime() <= MapStatusVisibilitySystem.EndingEffectRevealSeconds;
             // An effect is new only if its hash was absent at the previous sync; it is then shown
             // for 1 s of unscaled time.
             if (!_seenEffects.Contains(hash) && SolneDexPlugin.StatusEffectsNew.Value)
-                visual.RevealUntil = Time.unscaledTime + 1f;
+                visual.RevealUntil = Time.unscaledTime + MapStatusVisibilitySystem.NewEffectRevealSeconds;
         }
         // The seen set ends up equal to the current set, so an effect that drops out and comes
         // back counts as new again.
