@@ -177,7 +177,7 @@ namespace SolneDex
         /// <summary>
         /// Null if the method cannot be found, in which case toggle capture is skipped.
         /// </summary>
-        private static readonly MethodInfo ClosestPinToCursor = AccessTools.Method(typeof(Minimap), "GetClosestPinToCursor", null, null);
+        private static readonly MethodInfo ClosestPinToCursor = AccessTools.Method(typeof(Minimap), "GetClosestPinToCursor");
 
         private static bool Enabled
         {

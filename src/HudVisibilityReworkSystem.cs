@@ -78,7 +78,7 @@ namespace SolneDex
         internal static ItemDrop.ItemData ActiveEquipActionItem(Player player)
         {
             if (player == null) return null;
-            player.GetActionProgress(out string _, out float __, out Player.MinorActionData data);
+            player.GetActionProgress(out string _, out float _, out Player.MinorActionData data);
             if (data == null || data.m_item == null) return null;
             if (data.m_type != Player.MinorActionData.ActionType.Equip &&
                 data.m_type != Player.MinorActionData.ActionType.Unequip)

@@ -128,7 +128,7 @@ namespace SolneDex
             // instead of jumping back to its old slot. The remaining offset fraction is one minus
             // the eased progress.
             int generation = ++context.Generation;
-            ItemAnimationSystem.InFlight.Clear();
+            InFlight.Clear();
             float travel = Mathf.Max(0.01f, SolneDexPlugin.ItemMoveDuration.Value);
             for (int i = 0; i < context.Occupied.Count; i++)
             {

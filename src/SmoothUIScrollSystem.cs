@@ -272,11 +272,11 @@ namespace SolneDex
         }
     }
 
-    [HarmonyPatch(typeof(UnityEngine.UI.ScrollRect), nameof(UnityEngine.UI.ScrollRect.OnScroll))]
+    [HarmonyPatch(typeof(ScrollRect), nameof(ScrollRect.OnScroll))]
     internal static class SmoothScrollPatch
     {
         [HarmonyPrefix]
-        private static bool Prefix(UnityEngine.UI.ScrollRect __instance, UnityEngine.EventSystems.PointerEventData data)
+        private static bool Prefix(ScrollRect __instance, PointerEventData data)
         {
             return SmoothScrollSystem.Wheel(__instance, data);
         }
