@@ -312,16 +312,16 @@ namespace SolneDex
             bool gearSignal = ShouldShowForHeldItem(rightItem) || ShouldShowForHeldItem(leftItem);
             bool activatorSignal = SolneDexPlugin.CrosshairActivator.Value &&
                 MapStatusVisibilitySystem.ActivatorHeld;
-            bool targetAlpha = activatorSignal || gearSignal || yellowHover;
+            bool wanted = activatorSignal || gearSignal || yellowHover;
             float duration = SolneDexPlugin.CrosshairFade.Value;
             // A fade of zero or less snaps. Otherwise visibility moves 1/duration per unscaled
             // second, so 0.25 goes from hidden to full in 0.25 s even while time scale is 0.
             if (duration <= 0f)
-                _crosshairVisibility = targetAlpha ? 1f : 0f;
+                _crosshairVisibility = wanted ? 1f : 0f;
             else
                 _crosshairVisibility = Mathf.MoveTowards(
                     _crosshairVisibility,
-                    targetAlpha ? 1f : 0f,
+                    wanted ? 1f : 0f,
                     Time.unscaledDeltaTime / duration);
 
             Color color;

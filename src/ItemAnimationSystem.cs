@@ -540,7 +540,7 @@ namespace SolneDex
                     scale *= 1f + 0.02f * p;
                     if (state.Queued) queueMarkerScale = SolneDexPlugin.PopScale(t, 0.68f);
                 }
-                Vector3 move0 = Vector3.zero;
+                Vector3 worldMove = Vector3.zero;
                 if (state.MoveTimer < move)
                 {
                     float raw = Mathf.Clamp01(state.MoveTimer / move);
@@ -551,7 +551,7 @@ namespace SolneDex
                     Vector3 current = icon.parent != null ? icon.parent.TransformPoint(state.Parts[0].BasePosition) : state.Parts[0].BasePosition;
                     // The offset shrinks from the full source offset to zero, so at the end of
                     // travel every part sits on its baseline.
-                    move0 = Vector3.LerpUnclamped(state.MoveFromWorld - current, Vector3.zero, t);
+                    worldMove = Vector3.LerpUnclamped(state.MoveFromWorld - current, Vector3.zero, t);
                     // Over the last 45% of travel the item gets a landing bump of up to 4% scale,
                     // peaking at raw 0.775.
                     if (raw > 0.55f)
@@ -560,7 +560,7 @@ namespace SolneDex
                         scale *= 1f + Mathf.Sin(land * Mathf.PI) * 0.04f;
                     }
                 }
-                ApplyState(state, scale, amountScale, equipMarkerScale, queueMarkerScale, iconRotation, move0);
+                ApplyState(state, scale, amountScale, equipMarkerScale, queueMarkerScale, iconRotation, worldMove);
                 // A state leaves the active list only once every timer has passed its duration,
                 // and then its parts are restored to their baselines.
                 bool allDone = state.AppearTimer >= appear && state.MoveTimer >= move && state.PulseTimer >= 0.16f &&

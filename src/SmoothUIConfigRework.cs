@@ -366,8 +366,8 @@ namespace SolneDex
 
         private static void RestoreCategoryOrder(ConfigFile config)
         {
-            PropertyInfo ep = typeof(ConfigFile).GetProperty("Entries", BindingFlags.Instance | BindingFlags.NonPublic);
-            var entries = ep?.GetValue(config, null) as Dictionary<ConfigDefinition, ConfigEntryBase>;
+            PropertyInfo entriesProperty = typeof(ConfigFile).GetProperty("Entries", BindingFlags.Instance | BindingFlags.NonPublic);
+            var entries = entriesProperty?.GetValue(config, null) as Dictionary<ConfigDefinition, ConfigEntryBase>;
             if (entries == null)
                 return;
 

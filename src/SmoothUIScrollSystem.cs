@@ -233,12 +233,12 @@ namespace SolneDex
         private static Bounds ContentBounds(RectTransform viewport, RectTransform content)
         {
             content.GetWorldCorners(Corners);
-            Matrix4x4 world = viewport.worldToLocalMatrix;
+            Matrix4x4 worldToLocal = viewport.worldToLocalMatrix;
             Vector3 minimum = new Vector3(float.MaxValue, float.MaxValue, 0f);
             Vector3 maximum = new Vector3(float.MinValue, float.MinValue, 0f);
             for (int index = 0; index < 4; index++)
             {
-                Vector3 point = world.MultiplyPoint3x4(Corners[index]);
+                Vector3 point = worldToLocal.MultiplyPoint3x4(Corners[index]);
                 minimum = Vector3.Min(minimum, point);
                 maximum = Vector3.Max(maximum, point);
             }
