@@ -149,7 +149,7 @@ internal static class BuildMenuAnimationSystem
             state.Rotation = SolneDexPlugin.Damp(state.Rotation, rotationTarget, response * 0.7f);
             ApplyState(state);
 
-            bool active = mouseHovered || gamepadSelected || state.Pressed && mouseHovered;
+            bool active = mouseHovered || gamepadSelected;
             // The entry leaves Active only when it is idle and all three values are near rest. It
             // is then snapped exactly to its base.
             bool settled = Mathf.Abs(state.Scale - 1f) < 0.001f && state.Sway.sqrMagnitude < 0.0005f && Mathf.Abs(state.Rotation) < 0.01f;

@@ -244,9 +244,9 @@ namespace SolneDex
                 ApplyState(state);
                 // A slot leaves Active only once nothing holds it and scale, sway and tilt are
                 // back within small thresholds of identity.
-                bool settling = (hovered || (state.Pressed && hovered)) || gamepadSelected;
+                bool held = hovered || gamepadSelected;
                 bool atRest = Mathf.Abs(state.Scale - 1f) < 0.001f && state.Sway.sqrMagnitude < 0.0005f && Mathf.Abs(state.Rotation) < 0.01f;
-                if (!settling && atRest)
+                if (!held && atRest)
                 {
                     RestoreState(state);
                     DeactivateAt(i);
