@@ -12,10 +12,6 @@ namespace SolneDex
         private static readonly AccessTools.FieldRef<InventoryGui, ItemDrop.ItemData> DragItem =
             AccessTools.FieldRefAccess<InventoryGui, ItemDrop.ItemData>("m_dragItem");
 
-        /// <summary>
-        /// Marks that Tick has written scale and rotation, so Restore writes the base pose back
-        /// only over values this code set.
-        /// </summary>
         private static GameObject _current;
         private static ItemDrop.ItemData _currentItem;
         private static Vector3 _smoothPosition;
@@ -26,6 +22,10 @@ namespace SolneDex
         private static float _spawnTimer;
         private static Vector3 _baseScale = Vector3.one;
         private static Quaternion _baseRotation = Quaternion.identity;
+        /// <summary>
+        /// Marks that Tick has written scale and rotation, so Restore writes the base pose back
+        /// only over values this code set.
+        /// </summary>
         private static bool _applied;
 
         internal static bool IsDragging => _current != null;
