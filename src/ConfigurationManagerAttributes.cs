@@ -1,13 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.Rendering;
-using UnityEngine.UI;
-using Debug = UnityEngine.Debug;
-using Input = UnityEngine.Input;
-
 namespace SolneDex
 {
     // Configuration Manager collects settings by convention.
